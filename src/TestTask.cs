@@ -7,7 +7,7 @@ namespace Lisbon
     {
         MessageHandler _messageHandler;
         string _name;
-        Test _test;
+        Test.Test _test;
 
         /// <summary>
         /// The test is looked up only when Run starts, on the worker thread.
