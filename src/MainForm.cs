@@ -176,7 +176,7 @@ namespace Lisbon {
             return null;
         }
 
-        void MessageSink0(object sender, EventArgs e)
+        void WriteMessage(object sender, EventArgs e)
         {
             WriteLine(_message);
         }
@@ -302,9 +302,9 @@ namespace Lisbon {
             if (_closed) return;
             _message = (error ? "*** " : "") + message;
             // OnMessage is called from the worker thread, so the text is handed over through
-            // _message and written by Invoke on the UI thread, which waits until MessageSink0 has
+            // _message and written by Invoke on the UI thread, which waits until WriteMessage has
             // run.
-            Invoke(new EventHandler(MessageSink0));
+            Invoke(new EventHandler(WriteMessage));
             // Any error stops the run: the current test is aborted and every queued task is
             // discarded, including the final timer.
             if (error)
