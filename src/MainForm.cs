@@ -18,10 +18,10 @@ namespace Lisbon {
 		private MenuItem _menuItemUnitTest;
 		private MenuItem _menuItemAllTests;
 		private MenuItem _menuItemTorture;
-		private MenuItem _menuItem2;
+		private MenuItem _menuItemUnitTestSeparator;
 		private MenuItem _menuItemVerify;
 		private MenuItem _menuItemClearScreen;
-		private MenuItem _menuItem4;
+		private MenuItem _menuItemActionSeparator;
         private MenuItem _stopMenu;
         private MenuItem _menuItemVersion;
 
@@ -50,14 +50,14 @@ namespace Lisbon {
             this._mainMenu = new System.Windows.Forms.MainMenu();
             this._actionMenu = new System.Windows.Forms.MenuItem();
             this._menuItemClearScreen = new System.Windows.Forms.MenuItem();
-            this._menuItem4 = new System.Windows.Forms.MenuItem();
+            this._menuItemActionSeparator = new System.Windows.Forms.MenuItem();
             this._menuItemDump = new System.Windows.Forms.MenuItem();
             this._menuItemInfo = new System.Windows.Forms.MenuItem();
             this._menuItemVerify = new System.Windows.Forms.MenuItem();
             this._menuItemUnitTest = new System.Windows.Forms.MenuItem();
             this._menuItemAllTests = new System.Windows.Forms.MenuItem();
             this._menuItemTorture = new System.Windows.Forms.MenuItem();
-            this._menuItem2 = new System.Windows.Forms.MenuItem();
+            this._menuItemUnitTestSeparator = new System.Windows.Forms.MenuItem();
             this._menuItemVersion = new System.Windows.Forms.MenuItem();
             this._stopMenu = new System.Windows.Forms.MenuItem();
             this._statusBox = new System.Windows.Forms.TextBox();
@@ -72,7 +72,7 @@ namespace Lisbon {
             // 
             this._actionMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this._menuItemClearScreen,
-            this._menuItem4,
+            this._menuItemActionSeparator,
             this._menuItemVersion,
             this._menuItemDump,
             this._menuItemInfo,
@@ -85,9 +85,9 @@ namespace Lisbon {
             this._menuItemClearScreen.Text = "Clear Screen";
             this._menuItemClearScreen.Click += new System.EventHandler(this.OnClearScreen);
             // 
-            // _menuItem4
+            // _menuItemActionSeparator
             // 
-            this._menuItem4.Text = "-";
+            this._menuItemActionSeparator.Text = "-";
             // 
             // _menuItemDump
             // 
@@ -109,7 +109,7 @@ namespace Lisbon {
             this._menuItemUnitTest.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this._menuItemAllTests,
             this._menuItemTorture,
-            this._menuItem2});
+            this._menuItemUnitTestSeparator});
             this._menuItemUnitTest.Text = "Unit Test";
             // 
             // _menuItemAllTests
@@ -122,9 +122,9 @@ namespace Lisbon {
             this._menuItemTorture.Text = "Torture";
             this._menuItemTorture.Click += new System.EventHandler(this.OnTortureClicked);
             // 
-            // _menuItem2
+            // _menuItemUnitTestSeparator
             // 
-            this._menuItem2.Text = "-";
+            this._menuItemUnitTestSeparator.Text = "-";
             // 
             // _menuItemVersion
             // 
