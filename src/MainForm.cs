@@ -211,16 +211,15 @@ namespace Lisbon {
             WriteLine("Driver: {0}", driverVersion);
         }
 
-        void AddTest(string type)
+        void AddTest(string name)
         {
-            _tasks.Add(new TestTask(new MessageHandler(OnMessage), type));
+            _tasks.Add(new TestTask(new MessageHandler(OnMessage), name));
         }
 
         void AddAllTests()
         {
-            string[] types = DatabaseUtils.GetTestNames(false);
-            foreach (string type in types)
-                AddTest(type);
+            foreach (string name in DatabaseUtils.GetTestNames(false))
+                AddTest(name);
         }
 
         void AddTimer()
