@@ -1,5 +1,3 @@
-using Lisbon;
-using Lisbon.Test;
 using System;
 
 namespace Lisbon {
