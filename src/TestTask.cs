@@ -34,7 +34,8 @@ namespace Lisbon
 
         public override void Abort()
         {
-            _test.Abort();
+            if (_test != null)
+                _test.Abort();
         }
     }
 }

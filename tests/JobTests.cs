@@ -152,8 +152,9 @@ namespace Lisbon.Tests
         [Fact]
         public void UnknownTestNameIsAnError()
         {
-            new TestTask(OnMessage, "NoSuchTest").Run();
-            Assert.StartsWith("*** Test failed: ", Assert.Single(_log));
+            // The error clears the queue, which aborts this task, whose test was never found.
+            _queue.Add(new TestTask(OnMessage, "NoSuchTest"));
+            Assert.StartsWith("*** Test failed: ", Assert.Single(RunQueue()));
         }
 
         [Fact]
