@@ -34,9 +34,9 @@ namespace Lisbon
             while (_running)
             {
                 // One Set wakes the loop, which then empties the queue, so adds made during a run
-                // are not lost.
+                // are not lost; after Terminate no queued task runs.
                 _trigger.WaitOne();
-                while (_queue.Count > 0)
+                while (_running && _queue.Count > 0)
                 {
                     lock(_lock)
                     {
@@ -72,8 +72,7 @@ namespace Lisbon
 
         public void Terminate()
         {
-            // The loop checks _running only after the queue is empty, so tasks already queued
-            // still run.
+            // The loop checks _running before each task, so tasks already queued do not run.
             _running = false;
             if (_currentTask != null)
                 _currentTask.Abort();

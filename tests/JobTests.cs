@@ -135,17 +135,18 @@ namespace Lisbon.Tests
         }
 
         [Fact]
-        public void TerminateWhileATestRunsEndsIt()
+        public void TerminateWhileATestRunsEndsItAndRunsNothingQueued()
         {
-            // As closing the window while a test runs, at the test's first step.
+            // As closing the window while a run is queued, at the first test's first step.
             MessageHandler close = delegate(string message, bool error)
             {
                 OnMessage(message, error);
-                _queue.Add(new DoneTask(_done));
                 _queue.Terminate();
             };
             _queue.Add(new TestTask(close, "ObjectTest"));
-            Assert.True(_done.WaitOne(TimeSpan.FromMinutes(1)));
+            _queue.Add(new TestTask(close, "CatalogTest"));
+            _queue.Add(new DoneTask(_done));
+            Assert.False(_done.WaitOne(TimeSpan.FromSeconds(1)), "a queued task ran after Terminate");
             Assert.StartsWith("ObjectTest: ", Assert.Single(_log));
         }
 
