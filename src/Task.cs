@@ -42,6 +42,8 @@ namespace Lisbon
                     {
                         if (_queue.Count > 0)
                             _currentTask = (Task) _queue.Dequeue();
+                        else
+                            break;
                     }
                     // _currentTask keeps the last task after it ends, so Clear or Terminate can
                     // call Abort on a task that has already finished.
