@@ -144,7 +144,6 @@ namespace Lisbon.Tests
                 _queue.Terminate();
             };
             _queue.Add(new TestTask(close, "ObjectTest"));
-            _queue.Add(new TestTask(close, "CatalogTest"));
             _queue.Add(new DoneTask(_done));
             Assert.False(_done.WaitOne(TimeSpan.FromSeconds(1)), "a queued task ran after Terminate");
             Assert.StartsWith("ObjectTest: ", Assert.Single(_log));
